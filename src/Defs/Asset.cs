@@ -1,6 +1,4 @@
 using Newtonsoft.Json;
-using Microsoft.WindowsAPICodePack.Shell;
-using Microsoft.WindowsAPICodePack.Taskbar;
 using Newtonsoft.Json.Linq;
 using System;
 using System.IO;
@@ -243,6 +241,7 @@ namespace SelteZa.Defs
                     NotifyPropertyChanged(nameof(Status));
                     NotifyPropertyChanged(nameof(StatusNum));
                     NotifyPropertyChanged(nameof(StatusString));
+                    NotifyPropertyChanged(nameof(Visible));
                 }
             }
         }

@@ -1,5 +1,4 @@
 using SelteZa.Modules;
-using Microsoft.WindowsAPICodePack.Dialogs;
 using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;

@@ -372,7 +372,7 @@ namespace SelteZa.Modules
         /// guest. Any other token is checked with the server and cleared if the server returns no
         /// name. If no user results, the application exits.
         /// </summary>
-        public async void VerifyUser()
+        public async Task VerifyUser()
         {
             if (settings.UserToken != null)
             {
