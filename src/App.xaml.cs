@@ -27,8 +27,6 @@ namespace SelteZa
 
         private Settings settings;
         private Updater updater;
-        private Tracker tracker;
-        private Game game;
 
         private async void Application_Startup(object sender, StartupEventArgs e)
         {
@@ -46,8 +44,8 @@ namespace SelteZa
             AppDomain.CurrentDomain.ProcessExit += (s, args) => settings.Save();
 
             updater = new Updater(settings);
-            tracker = new Tracker();
-            game = new Game(settings, updater, tracker);
+            Tracker tracker = new Tracker();
+            Game game = new Game(settings, updater, tracker);
 
             updater.AssetsVerified += async (s, args) =>
             {
