@@ -224,6 +224,11 @@ namespace SelteZa.Defs
         private FileStatus status;
 
         /// <summary>
+        /// Counts the verifications started, so that only the latest one sets Status
+        /// </summary>
+        private int verifyRuns;
+
+        /// <summary>
         /// What to do with this file
         /// </summary>
         public FileStatus Status
@@ -363,6 +368,8 @@ namespace SelteZa.Defs
         /// <returns>async process</returns>
         public async Task Verify(IProgress<string> progress = null)
         {
+            // A verification that a later one overtakes while hashing leaves Status to that one.
+            int run = ++verifyRuns;
             bool exists = Exists();
             GroupType groupType = parentGroup.Type;
 
@@ -380,6 +387,11 @@ namespace SelteZa.Defs
                     if (exists)
                     {
                         upToDate = await HashMatch();
+                    }
+
+                    if (run != verifyRuns)
+                    {
+                        return;
                     }
 
                     if (upToDate)
@@ -402,6 +414,11 @@ namespace SelteZa.Defs
                         if (exists)
                         {
                             upToDate = await HashMatch();
+                        }
+
+                        if (run != verifyRuns)
+                        {
+                            return;
                         }
 
                         if (upToDate)
@@ -441,6 +458,11 @@ namespace SelteZa.Defs
                         if (exists)
                         {
                             upToDate = await HashMatch();
+                        }
+
+                        if (run != verifyRuns)
+                        {
+                            return;
                         }
 
                         if (upToDate)
@@ -498,7 +520,8 @@ namespace SelteZa.Defs
                     break;
             }
             
-            // Reported only after Status is settled; an exception from HashMatch skips the report.
+            // Reported only after Status is settled; an exception from HashMatch, or a later
+            // verification, skips the report.
             progress?.Report($"Verified {Name}");
         }
 
@@ -547,21 +570,28 @@ namespace SelteZa.Defs
                 case FileStatus.Delete:
                     File.Delete(filepath);
 
-                    // This switches on the direct parent's type, so a DEPENDENCY asset ends at
-                    // Nothing. REQUIRED has no branch because Verify never gives it Delete.
-                    if (ParentGroup.Type == GroupType.DEPRECATED)
+                    // A DEPENDENCY asset takes its owner group's type, as in Verify. REQUIRED has no
+                    // branch because Verify never gives it Delete.
+                    GroupType groupType = ParentGroup.Type;
+
+                    if (groupType == GroupType.DEPENDENCY)
+                    {
+                        groupType = ParentGroup.OwnerGroup.Type;
+                    }
+
+                    if (groupType == GroupType.DEPRECATED)
                     {
                         Status = FileStatus.Hidden;
                     }
-                    else if (ParentGroup.Type == GroupType.RECOMMENDED)
+                    else if (groupType == GroupType.RECOMMENDED)
                     {
                         Status = FileStatus.Blacklisted;
                     }
-                    else if (ParentGroup.Type == GroupType.OPTIONAL)
+                    else if (groupType == GroupType.OPTIONAL)
                     {
                         Status = FileStatus.Nothing;
                     }
-                    else if (ParentGroup.Type == GroupType.DEPENDENCY)
+                    else if (groupType == GroupType.DEPENDENCY)
                     {
                         Status = FileStatus.Nothing;
                     }

@@ -94,7 +94,7 @@ namespace SelteZa.Defs
                     }
                     else
                     {
-                        SelectChanged.Invoke(this, null);
+                        SelectChanged?.Invoke(this, null);
                         NotifyPropertyChanged("Selected");
                     }
 

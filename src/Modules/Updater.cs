@@ -204,10 +204,10 @@ namespace SelteZa.Modules
                 assetGroup.GroupUpdated += OnGroupChangeCount;
                 if (assetGroup.DependsOn != null)
                 {
-                    // A dependency link is made only when the referenced group has the DEPENDENCY
-                    // type. It is set on both sides.
+                    // A dependency link is made only when the referenced group is in the catalogue
+                    // and has the DEPENDENCY type. It is set on both sides.
                     AssetGroup dependencyGroup = allGroups.Find(g => g.Id == assetGroup.DependsOn);
-                    if (dependencyGroup.Type == GroupType.DEPENDENCY)
+                    if (dependencyGroup?.Type == GroupType.DEPENDENCY)
                     {
                         assetGroup.DependencyGroup = dependencyGroup;
                         dependencyGroup.OwnerGroup = assetGroup;
