@@ -76,7 +76,7 @@ namespace SelteZa.Defs
         /// Folder containing this file in the repository
         /// </summary>
         [JsonProperty("path_remote")]
-        public string LocalFolder { get; set; }
+        public string RemoteFolder { get; set; }
 
         /// <summary>
         /// Target folder on local machine
@@ -344,7 +344,7 @@ namespace SelteZa.Defs
         /// <returns>async process</returns>
         async Task<bool> HashMatch()
         {
-            string md5 = await Task.Run(() =>
+            string fileHash = await Task.Run(() =>
             {
                 using (var md5 = System.Security.Cryptography.MD5.Create())
                 {
@@ -358,7 +358,7 @@ namespace SelteZa.Defs
                 }
             });
 
-            return Hash == md5;
+            return Hash == fileHash;
         }
 
         /// <summary>
@@ -549,9 +549,9 @@ namespace SelteZa.Defs
                     try
                     {
                         // The download goes to a ".temp" file so that a failed or partial transfer
-                        // never overwrites the existing copy. LocalFolder and Name are joined with
+                        // never overwrites the existing copy. RemoteFolder and Name are joined with
                         // "/" as given.
-                        await webclient.DownloadFileTaskAsync(new Uri(App.EvneNoHubUrl, "apps/cloud/repository/" + LocalFolder + "/" + Name), filepath + ".temp");
+                        await webclient.DownloadFileTaskAsync(new Uri(App.EvneNoHubUrl, "apps/cloud/repository/" + RemoteFolder + "/" + Name), filepath + ".temp");
                         // Copy with overwrite, then delete, because File.Move on .NET Framework
                         // fails when the destination already exists.
                         File.Copy(filepath + ".temp", filepath, true);

@@ -114,20 +114,20 @@ namespace SelteZa.Defs
 
         public void EvalSelect(Asset callingAsset = null)
         {
-            int length = 0;
-            foreach (var i in assets)
+            int selectedCount = 0;
+            foreach (var asset in assets)
             {
-                if (i.Selected)
-                    length += 1;
+                if (asset.Selected)
+                    selectedCount += 1;
             }
 
             // Writes the field to skip the setter's side effects, except in ALL mode with a
             // partial pick.
             if (Mode == GroupMode.ONE && Type == GroupType.OPTIONAL)
             {
-                if (length == 0)
+                if (selectedCount == 0)
                     selected = false;
-                else if (length == 1)
+                else if (selectedCount == 1)
                     selected = true;
                 else
                     foreach (var asset in assets)
@@ -136,16 +136,16 @@ namespace SelteZa.Defs
             }
             else if (Mode == GroupMode.ALL)
             {
-                if (length == 0) 
+                if (selectedCount == 0) 
                     selected = false;
-                else if (length == assets.Count) 
+                else if (selectedCount == assets.Count) 
                     selected = true;
                 else 
                     Selected = true;
             }
-            else if (length == 0) 
+            else if (selectedCount == 0) 
                 selected = false;
-            else if (length == assets.Count) 
+            else if (selectedCount == assets.Count) 
                 selected = true;
             else 
                 selected = null;

@@ -113,8 +113,8 @@ namespace SelteZa.Modules
 
             // Elapsed runs on a thread-pool thread, so these change notifications are raised off
             // the UI thread.
-            System.Timers.Timer gameDetecetTimer = new System.Timers.Timer(1000);
-            gameDetecetTimer.Elapsed += (sender, args) =>
+            System.Timers.Timer gameDetectTimer = new System.Timers.Timer(1000);
+            gameDetectTimer.Elapsed += (sender, args) =>
             {
                 try
                 {
@@ -139,7 +139,7 @@ namespace SelteZa.Modules
                     IsGameRunning = false;
                 }
             };
-            gameDetecetTimer.Start();
+            gameDetectTimer.Start();
 
             // Restores saved choices only when nothing is selected yet. Backing fields are set
             // directly so the setters do not write the same values back to Settings.

@@ -173,8 +173,8 @@ namespace SelteZa.Modules
             {
                 // The reply is wrapped in an envelope, and only its Data part is kept.
                 string response = await wclient.DownloadStringTaskAsync(new Uri(App.EvneNoHubApiUrl, "cloud/filemanager/getclouddata"));
-                APIResponse<CloudData> aPIResponse = JsonConvert.DeserializeObject<APIResponse<CloudData>>(response);
-                CloudData = aPIResponse.Data;
+                APIResponse<CloudData> apiResponse = JsonConvert.DeserializeObject<APIResponse<CloudData>>(response);
+                CloudData = apiResponse.Data;
             }
 
             // Throws when the data is missing or carries an error, so the lists below are never
