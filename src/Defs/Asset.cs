@@ -68,7 +68,7 @@ namespace SelteZa.Defs
             {
                 // Binary megabytes: 1,048,576 bytes gives 1.0 and 5,242,880 gives 5.0. Size is a
                 // uint, so files of 4 GiB or more cannot be represented.
-                return (float)Size / (1024.0f * 1024.0f);
+                return Size / (1024.0f * 1024.0f);
             }
         }
 

@@ -247,7 +247,7 @@ namespace SelteZa.Modules
                 }
                 else
                 {
-                    MessageBox.Show($"Unable to launch", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBox.Show("Unable to launch", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
             catch (Exception e)

@@ -261,7 +261,7 @@ namespace SelteZa.Modules
             {
                 settingsdata = new SettingsData();
                 Save();
-                Console.WriteLine($"Creating settings file");
+                Console.WriteLine("Creating settings file");
             }
             else
             {

@@ -200,7 +200,7 @@ namespace SelteZa.Modules
                 allGroups.AddRange(categoryGroup.Groups);
             foreach (AssetGroup assetGroup in allGroups)
             {
-                allAssets.AddRange(assetGroup.Assets.ToList());
+                allAssets.AddRange(assetGroup.Assets);
                 assetGroup.GroupUpdated += OnGroupChangeCount;
                 if (assetGroup.DependsOn != null)
                 {
@@ -223,7 +223,7 @@ namespace SelteZa.Modules
 
         private void ValidateData()
         {
-            if (CloudData == null || CloudData?.Error != null)
+            if (CloudData == null || CloudData.Error != null)
                 throw new JsonException();
         }
 
@@ -385,9 +385,8 @@ namespace SelteZa.Modules
                         {
                             { "token", settings.UserToken }
                         };
-                        Encoding encoding = Encoding.UTF8;
                         byte[] response = await webclient.UploadValuesTaskAsync(new Uri(App.EvneNoHubApiUrl, "core/auth/authcheck"), "POST", values);
-                        loginResult = JsonConvert.DeserializeObject<LoginResult>(encoding.GetString(response));
+                        loginResult = JsonConvert.DeserializeObject<LoginResult>(Encoding.UTF8.GetString(response));
                     }
                     if (loginResult.Name != null)
                     {
@@ -416,9 +415,8 @@ namespace SelteZa.Modules
                     { "name", username },
                     { "password", password }
                 };
-                Encoding encoding = Encoding.UTF8;
                 byte[] response = await webclient.UploadValuesTaskAsync(new Uri(App.EvneNoHubApiUrl, "core/auth/login"), "POST", values);
-                loginResult = JsonConvert.DeserializeObject<LoginResult>(encoding.GetString(response));
+                loginResult = JsonConvert.DeserializeObject<LoginResult>(Encoding.UTF8.GetString(response));
             }
             // The user is set only when a token comes back. The result is returned either way, so
             // the caller can read Error.
